@@ -43,9 +43,8 @@ public class UnitOfWorkAttribute<TDataContextTransaction> :
         var skipAttributes = context.ActionDescriptor.EndpointMetadata
             .OfType<SkipUnitOfWorkAttribute>()
             .ToList();
-        // A skip attribute matches only when its key equals this key; a skip with no key matches
-        // nothing here.
-        if (skipAttributes.Any(att => att.UnitOfWorkKey == _unitOfWorkKey))
+        // A skip with no key matches every key; a keyed one only its own.
+        if (skipAttributes.Any(att => att.UnitOfWorkKey == null || att.UnitOfWorkKey == _unitOfWorkKey))
         {
             return;
         }
@@ -60,9 +59,8 @@ public class UnitOfWorkAttribute<TDataContextTransaction> :
             int? statusCode = null;
             if (context.Result is ObjectResult objectResult)
             {
-                // An ObjectResult with no status set gives null and is then treated as 502, which
-                // rolls back.
-                statusCode = objectResult.StatusCode;
+                // An ObjectResult with no status set is written as 200.
+                statusCode = objectResult.StatusCode ?? 200;
 
             }
             else

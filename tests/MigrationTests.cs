@@ -97,6 +97,18 @@ public abstract class MigrationTests : IDisposable
         Assert.Equal(0, older.Runs);
         Assert.Equal([BuiltInCase, newer.Key], Recorded());
     }
+
+    [Fact]
+    public void CasesAddedOutOfOrderAreNotAppliedAgain()
+    {
+        var newer = new CountingCase("20250101120000_add_notes");
+        _migrator.AddCase(newer);
+        _migrator.AddCase(new CountingCase("20230101120000_old"));
+        _migrator.ApplyMigrations(_transaction);
+
+        Assert.Equal(MigrationResult.NothingToDo, _migrator.ApplyMigrations(_transaction));
+        Assert.Equal(0, newer.Runs);
+    }
 }
 
 public class MySqlMigrationTests() : MigrationTests(

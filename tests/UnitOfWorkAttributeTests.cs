@@ -33,6 +33,8 @@ public class UnitOfWorkAttributeTests
     {
         { new OkObjectResult(1), "commit main" },
         { new ObjectResult(1), "commit main" },
+        { new OkResult(), "commit main" },
+        { new JsonResult(1), "commit main" },
         { new BadRequestObjectResult("bad"), "rollback main" },
         { null, "rollback main" },
     };

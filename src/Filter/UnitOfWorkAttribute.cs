@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Abstractions;
 using Microsoft.AspNetCore.Mvc.Filters;
+using Microsoft.AspNetCore.Mvc.Infrastructure;
 using Microsoft.Extensions.DependencyInjection;
 using Jalvavik.Api.Core.Exceptions;
 using Jalvavik.Api.Core.Response;
@@ -77,6 +78,12 @@ public class UnitOfWorkAttribute<TDataContextTransaction> :
             if (context.Result is ApiActionResult apiActionResult)
             {
                 statusCode = 200;
+            }
+            else
+            if (context.Result is IStatusCodeActionResult statusCodeResult)
+            {
+                // Ok, NoContent, Json and Content results; one with no status set is written as 200.
+                statusCode = statusCodeResult.StatusCode ?? 200;
             }
             // Any other result type, or none, counts as 502 and rolls back.
             statusCode ??= 502;

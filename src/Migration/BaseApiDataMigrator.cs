@@ -3,6 +3,7 @@ using Jalvavik.Monitoring.Abstract;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics.CodeAnalysis;
+using System.Linq;
 using System.Text.RegularExpressions;
 
 namespace Jalvavik.Api.Data.Migration;
@@ -110,8 +111,7 @@ public abstract class BaseApiDataMigrator<TDataContextTransaction>(
             CreateMigrationTable(transaction);
 
             _monitoring.LogInformation("Marking migrations as applied");
-            // Dictionary order is not guaranteed to follow timestamps, so cases must not rely on
-            // running in key order.
+            // The order of the rows does not matter: the last applied case is read by its key.
             foreach (var migrationCase in _migratorCases.Values)
             {
                 _monitoring.LogInformation("Marking migration {migrationCase} as applied", migrationCase.Key);
@@ -121,10 +121,11 @@ public abstract class BaseApiDataMigrator<TDataContextTransaction>(
         }
         else
         {
-            // The last applied migration is the row with the highest Id, not the latest timestamp.
+            // The last applied migration is the recorded key with the latest timestamp.
             var lastAppliedMigration = GetLastAppliedMigration(transaction);
             _monitoring.LogInformation("Applying migrations");
-            foreach (var migrationCase in _migratorCases.Values)
+            // Cases run in timestamp order, whatever the order they were added in.
+            foreach (var migrationCase in _migratorCases.Values.OrderBy(migrationCase => migrationCase.Key))
             {
                 // Every case is compared with the same reference read before the loop, so cases
                 // applied in this run do not change it.

@@ -36,7 +36,7 @@ CREATE TABLE IF NOT EXISTS {MigrationTableName} (
         var sql = @$"
 SELECT Id, MigrationName, AppliedAt
 FROM {MigrationTableName}
-ORDER BY Id DESC
+ORDER BY MigrationName DESC
 LIMIT 1";
         // Returns an empty string when the table has no rows.
         return transaction.QueryFirstOrDefault<Migration>(sql)?.MigrationName ?? string.Empty;

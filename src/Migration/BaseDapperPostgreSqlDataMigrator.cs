@@ -35,7 +35,7 @@ CREATE TABLE IF NOT EXISTS {MigrationTableName} (
         var sql = @$"
 SELECT Id, MigrationName, AppliedAt
 FROM {MigrationTableName}
-ORDER BY Id DESC
+ORDER BY MigrationName DESC
 LIMIT 1";
         return transaction.QueryFirstOrDefault<Migration>(sql)?.MigrationName ?? string.Empty;
     }

@@ -65,17 +65,17 @@ public class UnitOfWorkAttribute<TDataContextTransaction> :
 
             }
             else
-            if (context.Result is FileResult fileResult)
+            if (context.Result is FileResult)
             {
                 statusCode = 200;
             }
             else
-            if (context.Result is RedirectResult redirectResult)
+            if (context.Result is RedirectResult)
             {
                 statusCode = 200;
             }
             else
-            if (context.Result is ApiActionResult apiActionResult)
+            if (context.Result is ApiActionResult)
             {
                 statusCode = 200;
             }
